@@ -102,7 +102,8 @@ namespace Lornetro
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.FromArgb(11, 18, 34);
 
-            float factor = DeviceDpi / 96f;
+            float factor;
+            using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) { factor = screen.DpiX / 96f; }
             ClientSize = new Size((int)Math.Round(PageWidth * factor), (int)Math.Round(PageHeight * factor));
             MinimumSize = SizeFromClientSize(new Size((int)Math.Round(MinWidth * factor), (int)Math.Round(MinHeight * factor)));
 
