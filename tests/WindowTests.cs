@@ -86,7 +86,7 @@ namespace Lornetro.Tests
 
             public void Dispose()
             {
-                Process.GetProcessById(Process.Id).Kill();
+                Process.Kill();
                 Process.WaitForExit();
                 // A gateway that this run started keeps serving on its own: stop it for the next test.
                 if (Eventually(GatewayAnswers, 5))

@@ -27,19 +27,16 @@ function answers(callback) {
 
 // The gateway outlives the launcher and the window, so it runs detached from both.
 function open() {
-  answers((up) => {
-    if (up) { return console.log('http://localhost:' + port + '/'); }
-    spawn(process.execPath, [__filename, 'serve'], { detached: true, stdio: 'ignore' }).unref();
-    let tries = 0;
-    (function wait() {
-      answers((ready) => {
-        if (ready) { return console.log('http://localhost:' + port + '/'); }
-        if (++tries < 20) { return setTimeout(wait, 250); }
-        console.log('The gateway did not answer on port ' + port + '.');
-        process.exitCode = 1;
-      });
-    })();
-  });
+  let tries = 0;
+  (function wait() {
+    answers((ready) => {
+      if (ready) { return console.log('http://localhost:' + port + '/'); }
+      if (tries === 0) { spawn(process.execPath, [__filename, 'serve'], { detached: true, stdio: 'ignore' }).unref(); }
+      if (++tries < 20) { return setTimeout(wait, 250); }
+      console.log('The gateway did not answer on port ' + port + '.');
+      process.exitCode = 1;
+    });
+  })();
 }
 
 const page = `<!doctype html><html><head><meta charset="utf-8"><title>Lornetro LLM Gateway</title></head>
@@ -73,6 +70,4 @@ function serve() {
   }).listen(port, '127.0.0.1');
 }
 
-if (process.argv[2] === 'serve') { serve(); }
-else if (process.argv[2] === 'open') { open(); }
-else { console.log('Usage: main.js open --print | serve'); process.exitCode = 1; }
+if (process.argv[2] === 'serve') { serve(); } else { open(); }
