@@ -96,7 +96,7 @@ namespace Lornetro
             {
                 home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lornetro Gateway");
             }
-            Text = "Lornetro LLM Gateway";
+            Text = Program.Name;
             Icon = AppIcon(SystemInformation.IconSize);
             FormBorderStyle = FormBorderStyle.Sizable;
             StartPosition = FormStartPosition.CenterScreen;
