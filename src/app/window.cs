@@ -331,7 +331,7 @@ namespace Lornetro
             string port = role == "remote" ? "8788" : "8787";
             try
             {
-                var probe = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + port + "/health");
+                var probe = WebRequest.Create("http://127.0.0.1:" + port + "/health");
                 probe.Timeout = 1500;
                 probe.Proxy = null;
                 using (var response = (HttpWebResponse)probe.GetResponse())
